@@ -71,18 +71,7 @@ namespace taurus.client
             Packet packet = new Packet();
             packet.actionID = ACTION_REQUST_CMD;
 
-            var obj = TObject.newInstance();
-            obj.putString(REQUEST_CMD, msg.command);
-            if (msg.useText && !string.IsNullOrEmpty(msg.textParam))
-            {
-                try
-                {
-                    obj.putTObject(REQUEST_PARM, TObject.newFromJson(msg.textParam));
-                }
-                catch { }
-            }
-            else if(msg.param != null)
-                obj.putTObject(REQUEST_PARM, msg.param);
+            var obj = newRequest(msg);
 
             // Only requests with a callback get a gid and are tracked. Requests without one go out
             // with no $gi key and expect no matching reply.
@@ -100,6 +89,25 @@ namespace taurus.client
             packet.parameters = obj;
 
             _engine._packetHandler.onDataWrite(packet);
+        }
+        /// <summary>
+        /// The request's $c and, when there is one, its $p: the web layer sends these too.
+        /// </summary>
+        internal static TObject newRequest(Message msg)
+        {
+            var obj = TObject.newInstance();
+            obj.putString(REQUEST_CMD, msg.command);
+            if (msg.useText && !string.IsNullOrEmpty(msg.textParam))
+            {
+                try
+                {
+                    obj.putTObject(REQUEST_PARM, TObject.newFromJson(msg.textParam));
+                }
+                catch { }
+            }
+            else if(msg.param != null)
+                obj.putTObject(REQUEST_PARM, msg.param);
+            return obj;
         }
         internal void sendPingPong()
         {

@@ -37,7 +37,7 @@ namespace taurus.client
 
         /// <summary>
         /// Web clients count as connected at once. TCP clients count as connected only after the
-        /// connect callback reports Success.
+        /// connect callback reports Connect.
         /// </summary>
         public TaurusClient(string host, string game, ConnectionProtocol protocol = ConnectionProtocol.Tcp )
         {
@@ -105,7 +105,7 @@ namespace taurus.client
             this._scoket = socket;
             this._scoket.setOnConnect((code) =>
             {
-                if (code == SocketCode.Success)
+                if (code == SocketCode.Connect)
                 {
                     this._connect = true;
                 }

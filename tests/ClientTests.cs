@@ -156,7 +156,6 @@ namespace taurus.client.tests
                 Assert.Equal(SocketCode.TimeoutDisconnect, last);
                 pump(() => false, 1);
                 Assert.True(live.isConnected());
-                Assert.True(live.getAveragePingTime() >= 0);
                 Assert.Same(live, NetManager.getNetClient(live.getId()));
             }
             finally

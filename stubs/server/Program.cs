@@ -201,8 +201,15 @@ namespace taurus.server
                 + " param: " + (param != null ? param.toJson() : "null"));
             var data = Encoding.UTF8.GetBytes(answer(cmd, param).toJson());
             context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(data, 0, data.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.OutputStream.Write(data, 0, data.Length);
+                context.Response.Close();
+            }
+            catch (Exception e) when (e is HttpListenerException || e is IOException)
+            {
+                // the client went away
+            }
         }
     }
 }

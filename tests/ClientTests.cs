@@ -184,19 +184,13 @@ namespace taurus.client.tests
             {
                 using (var stream = raw.AcceptTcpClient().GetStream())
                 {
-                    ITObject request;
+                    Packet request;
                     do
-                    {
-                        stream.ReadByte();
-                        var size = new byte[4];
-                        stream.ReadExactly(size, 0, 4);
-                        var body = new ByteArray(new byte[new ByteArray(size).readInt()]);
-                        stream.ReadExactly(body.bytes, 0, body.length);
-                        request = body.readByte() == SystemController.ACTION_REQUST_CMD ? TObject.newFromBinary(body) : null;
-                    } while (request == null);
+                        request = GameServer.readPacket(stream);
+                    while (request.actionID != SystemController.ACTION_REQUST_CMD);
                     var reply = TObject.newInstance();
                     reply.putInt(SystemController.REQUEST_RESULT, 0);
-                    reply.putInt(SystemController.REQUEST_GID, request.getInt(SystemController.REQUEST_GID));
+                    reply.putInt(SystemController.REQUEST_GID, request.parameters.getInt(SystemController.REQUEST_GID));
                     var evt = TObject.newInstance();
                     evt.putString(SystemController.REQUEST_CMD, "joined");
                     var data = new ByteArray();

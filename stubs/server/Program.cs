@@ -91,20 +91,15 @@ namespace taurus.server
         {
             try
             {
-                int header;
-                while ((header = stream.ReadByte()) >= 0)
+                Packet packet;
+                while ((packet = readPacket(stream)) != null)
                 {
-                    var size = new ByteArray(readExactly(stream, 4)).readInt();
-                    var body = new ByteArray(readExactly(stream, size));
-                    if ((header & PacketHandler.COMPRESSED) != 0)
-                        body.uncompress();
-                    int action = body.readByte();
-                    if (action == SystemController.ACTION_PINGPONG)
+                    if (packet.actionID == SystemController.ACTION_PINGPONG)
                     {
-                        send(stream, action, null);
+                        send(stream, packet.actionID, null);
                         continue;
                     }
-                    var request = TObject.newFromBinary(body);
+                    var request = packet.parameters;
                     string cmd = request.getString(SystemController.REQUEST_CMD);
                     var param = request.getTObject(SystemController.REQUEST_PARM);
                     Console.WriteLine("TCP request " + cmd + " param: " + (param != null ? param.toJson() : "null"));
@@ -122,6 +117,25 @@ namespace taurus.server
             lock (_clients)
                 _clients.Remove(stream);
             stream.Close();
+        }
+
+        /// <summary>
+        /// Reads one whole packet; null when the stream has ended.
+        /// </summary>
+        public static Packet readPacket(Stream stream)
+        {
+            int header = stream.ReadByte();
+            if (header < 0)
+                return null;
+            var size = new ByteArray(readExactly(stream, 4)).readInt();
+            var body = new ByteArray(readExactly(stream, size));
+            if ((header & PacketHandler.COMPRESSED) != 0)
+                body.uncompress();
+            var packet = new Packet();
+            packet.actionID = body.readByte();
+            if (body.bytesAvailable > 0)
+                packet.parameters = TObject.newFromBinary(body);
+            return packet;
         }
 
         private static byte[] readExactly(Stream stream, int count)

@@ -19,14 +19,17 @@ namespace taurus.client
 
         MessgaeThread MessgaeThreadGet()
         {
-            if (pool.Count > 0) return pool.Pop();
+            lock (pool)
+            {
+                if (pool.Count > 0) return pool.Pop();
+            }
             return new MessgaeThread();
         }
         void MessgaeThreadReturn(MessgaeThread value)
         {
-            pool.Push(value);
             value._dataDelegate = null;
             value._message = null;
+            lock (pool) pool.Push(value);
         }
 
         private static void Sleep(int ms)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 
 using taurus.server;
 using Xunit;
@@ -162,6 +163,20 @@ namespace taurus.client.tests
             {
                 silent.Stop();
             }
+        }
+
+        [Fact]
+        public void everyQueuedSendRunsWhileTheSendThreadIsBusy()
+        {
+            var threads = new ThreadManager();
+            threads.start();
+            int sent = 0;
+            Parallel.For(0, 200000, (i) => threads.enqueueSend((msg) => Interlocked.Increment(ref sent), null));
+            var watch = Stopwatch.StartNew();
+            while (Volatile.Read(ref sent) < 200000 && watch.Elapsed.TotalSeconds < 5)
+                Thread.Sleep(5);
+            threads.stop();
+            Assert.Equal(200000, Volatile.Read(ref sent));
         }
 
         [Fact]

@@ -172,9 +172,7 @@ namespace taurus.client.tests
             threads.start();
             int sent = 0;
             Parallel.For(0, 200000, (i) => threads.enqueueSend((msg) => Interlocked.Increment(ref sent), null));
-            var watch = Stopwatch.StartNew();
-            while (Volatile.Read(ref sent) < 200000 && watch.Elapsed.TotalSeconds < 5)
-                Thread.Sleep(5);
+            pump(() => Volatile.Read(ref sent) == 200000);
             threads.stop();
             Assert.Equal(200000, Volatile.Read(ref sent));
         }

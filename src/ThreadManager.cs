@@ -9,23 +9,23 @@ namespace taurus.client
     /// </summary>
     public class ThreadManager
     {
-        Stack<MessgaeThread> pool = new Stack<MessgaeThread>();
+        Stack<OutItem> pool = new Stack<OutItem>();
         // out thread
-        Queue<MessgaeThread> _outThreadQueue = new Queue<MessgaeThread>();
+        Queue<OutItem> _outThreadQueue = new Queue<OutItem>();
         object _outQueueLocker = new object();
         private bool _running = false;
         private Thread _outThread = null;
         private bool _outHasQueuedItems = false;
 
-        MessgaeThread MessgaeThreadGet()
+        OutItem OutItemGet()
         {
             lock (pool)
             {
                 if (pool.Count > 0) return pool.Pop();
             }
-            return new MessgaeThread();
+            return new OutItem();
         }
-        void MessgaeThreadReturn(MessgaeThread value)
+        void OutItemReturn(OutItem value)
         {
             value._dataDelegate = null;
             value._message = null;
@@ -54,7 +54,7 @@ namespace taurus.client
                         // while those sends run.
                         while (this._outThreadQueue.Count > 0)
                         {
-                            MessgaeThread item = this._outThreadQueue.Dequeue();
+                            OutItem item = this._outThreadQueue.Dequeue();
                             this.ProcessOutItem(item);
                         }
                         this._outHasQueuedItems = false;
@@ -66,13 +66,13 @@ namespace taurus.client
         /// 执行队列项数据
         /// </summary>
         /// <param name="item"></param>
-        private void ProcessOutItem(MessgaeThread item)
+        private void ProcessOutItem(OutItem item)
         {
             Action<Message> info = item._dataDelegate;
             Message message = item._message;
             // The pooled item is returned before invoking, because only its copied delegate and
             // message are still needed.
-            MessgaeThreadReturn(item);
+            OutItemReturn(item);
             if (info != null)
             {
                 info(message);
@@ -121,18 +121,18 @@ namespace taurus.client
 
         public void enqueueSend(Action<Message> callback, Message message)
         {
-            MessgaeThread ba = MessgaeThreadGet();
-            ba._dataDelegate = callback;
-            ba._message = message;
+            OutItem item = OutItemGet();
+            item._dataDelegate = callback;
+            item._message = message;
 
             lock (_outQueueLocker)
             {
-                _outThreadQueue.Enqueue(ba);
+                _outThreadQueue.Enqueue(item);
                 _outHasQueuedItems = true;
             }
         }
 
-        class MessgaeThread
+        class OutItem
         {
             public Action<Message> _dataDelegate;
             public Message _message;

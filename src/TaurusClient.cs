@@ -21,7 +21,7 @@ namespace taurus.client
         private string _gameId;
         private string _currentIp;
 
-        private ISocketLayer _scoket;
+        private ISocketLayer _socket;
 
         private ThreadManager _threadManager;
 
@@ -102,8 +102,8 @@ namespace taurus.client
             this._gameId = game;
             this._threadManager = new ThreadManager();
             this._threadManager.start();
-            this._scoket = socket;
-            this._scoket.setOnConnect((code) =>
+            this._socket = socket;
+            this._socket.setOnConnect((code) =>
             {
                 if (code == SocketCode.Connect)
                 {
@@ -120,7 +120,7 @@ namespace taurus.client
                 e.setParameter("code", code);
                 this._dispatcher.dispatchEvent(e);
             });
-            this._scoket.setOnEvent((msg) =>
+            this._socket.setOnEvent((msg) =>
             {
                 // Events that arrive while the client is not connected are discarded without
                 // reaching listeners.
@@ -131,7 +131,7 @@ namespace taurus.client
                     this._dispatcher.dispatchEvent(e);
                     if (NetManager.debug_print)
                     {
-                        string pt = _scoket.getProtocol() == ConnectionProtocol.Web ? "WEB" : "TCP";
+                        string pt = _socket.getProtocol() == ConnectionProtocol.Web ? "WEB" : "TCP";
                         string text = msg.textParam != null ? msg.textParam : msg.param != null ? msg.param.toJson() : "null";
                         Logger.debug("Event [" + pt + "->" + msg.command + "] data:" + text);
                     }
@@ -143,7 +143,7 @@ namespace taurus.client
         //启动连接 
         public void connect()
         {
-            _scoket.connect(_currentIp, _gameId);
+            _socket.connect(_currentIp, _gameId);
         }
 
         //关闭
@@ -154,7 +154,7 @@ namespace taurus.client
             this.removeAllEventListener();
             _responseMap.Clear();
             _threadManager.stop();
-            _scoket.disconnect();
+            _socket.disconnect();
             this._connect = false;
             this._kill = true;
         }
@@ -167,7 +167,7 @@ namespace taurus.client
             }
             if (NetManager.debug_print)
             {
-                string pt = _scoket.getProtocol() == ConnectionProtocol.Web ? "WEB":"TCP";
+                string pt = _socket.getProtocol() == ConnectionProtocol.Web ? "WEB":"TCP";
 
                 string text = msg.textParam != null?msg.textParam : msg.param != null ? msg.param.toJson() : "null";
                 pt = "Requst [" + pt + "->"+msg.command+"] ->param:"+text;
@@ -187,7 +187,7 @@ namespace taurus.client
 
                     if (NetManager.debug_print)
                     {
-                        string pt = _scoket.getProtocol() == ConnectionProtocol.Web ? "WEB" : "TCP";
+                        string pt = _socket.getProtocol() == ConnectionProtocol.Web ? "WEB" : "TCP";
 
                         string text = msg.textParam != null ? msg.textParam : msg.param != null ? msg.param.toJson() : "null";
                         pt = "Response [" + pt + "->" + msg.command + "] ->result:"+response.returnCode+" param:" + text;
@@ -228,11 +228,11 @@ namespace taurus.client
         }
         private void sendData(Message msg)
         { 
-            _scoket.write(msg);
+            _socket.write(msg);
         }
         internal void processEvent()
         {
-            _scoket.processEvent();
+            _socket.processEvent();
         }
         public void clearResponse()
         { 
@@ -261,19 +261,19 @@ namespace taurus.client
 
         public ConnectionProtocol getProtocol()
         {
-            return _scoket.getProtocol();
+            return _socket.getProtocol();
         }
         public int getAveragePingTime()
         {
-            return _scoket.getAveragePingTime();
+            return _socket.getAveragePingTime();
         }
         public string getSession()
         {
-            return _scoket.getSession();
+            return _socket.getSession();
         }
         public void setSession(string session)
         {
-            _scoket.setSession(session);
+            _socket.setSession(session);
         }
         public void setProtocolCompression(int protocolCompression)
         {

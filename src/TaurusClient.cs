@@ -116,7 +116,7 @@ namespace taurus.client
                     this._connect = false;
                     this._kill = true;
                 }
-                var e = new Event("connect");
+                var e = new Event(NetClientEvent.Connect);
                 e.setParameter("code", code);
                 this._dispatcher.dispatchEvent(e);
             });
@@ -126,7 +126,7 @@ namespace taurus.client
                 // reaching listeners.
                 if (this._connect)
                 {
-                    var e = new Event("onevent");
+                    var e = new Event(NetClientEvent.OnEvent);
                     e.setParameter("msg", msg);
                     this._dispatcher.dispatchEvent(e);
                     if (NetManager.debug_print)

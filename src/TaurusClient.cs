@@ -13,7 +13,7 @@ namespace taurus.client
         /// </summary>
         static int _getValidID()
         {
-            return _tempID = ++_tempID;
+            return ++_tempID;
         }
 
         private int    _id;

@@ -9,7 +9,7 @@ namespace taurus.client
         private static List<TaurusClient> _clientList;//TcpClient and HttpClient
         private static Dictionary<int, TaurusClient> _clientMap;
 
-        private static int _timout;
+        private static int _timeout;
         private static int _version;
 
         public static bool debug_print;
@@ -21,16 +21,16 @@ namespace taurus.client
         /// </summary>
         public static int TIMEOUT_TIME
         {
-            get { return _timout; }
+            get { return _timeout; }
             set
             {
-                if (value != _timout)
+                if (value != _timeout)
                 {
-                    _timout = value;
+                    _timeout = value;
 
-                    HTTPManager.MaxConnectionIdleTime = TimeSpan.FromSeconds(_timout);
-                    HTTPManager.ConnectTimeout = TimeSpan.FromSeconds(_timout);
-                    HTTPManager.RequestTimeout = TimeSpan.FromSeconds(_timout);
+                    HTTPManager.MaxConnectionIdleTime = TimeSpan.FromSeconds(_timeout);
+                    HTTPManager.ConnectTimeout = TimeSpan.FromSeconds(_timeout);
+                    HTTPManager.RequestTimeout = TimeSpan.FromSeconds(_timeout);
                 }
             }
         }
@@ -45,7 +45,7 @@ namespace taurus.client
             _clientList = new List<TaurusClient>();
             _clientMap = new Dictionary<int, TaurusClient>();
 
-            _timout = 10;
+            _timeout = 10;
             _version = 10;
 
             debug_print = true;

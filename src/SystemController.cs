@@ -220,9 +220,9 @@ namespace taurus.client
 
 		public bool isTimeOut()
 		{
-			// Ticks are 100 ns, so dividing by 10,000,000 gives whole seconds. Integer division
+			// Dividing by TicksPerSecond gives whole seconds. Integer division
 			// truncates: 10.9 s elapsed counts as 10 and does not exceed a limit of 10.
-			return (DateTime.Now.Ticks - this._lastTime) / 10000000 > NetManager.TIMEOUT_TIME;
+			return (DateTime.Now.Ticks - this._lastTime) / TimeSpan.TicksPerSecond > NetManager.TIMEOUT_TIME;
 		}
 
         public void refreshTime()

@@ -254,8 +254,8 @@ namespace taurus.client
             // The whole buffer is decompressed, whatever position is, then position resets to 0.
             using (MemoryStream ms = new MemoryStream(buffer))
             { 
-                Stream compressor = new ZlibBaseStream(ms,BestHTTP.Decompression.Zlib.CompressionMode.Decompress, BestHTTP.Decompression.Zlib.CompressionLevel.BestCompression, ZlibStreamFlavor.ZLIB,true);
-                buffer = ZlibBaseStream.UncompressBuffer(buffer, compressor);;
+                Stream compressor = new ZlibBaseStream(ms,CompressionMode.Decompress, CompressionLevel.BestCompression, ZlibStreamFlavor.ZLIB,true);
+                buffer = ZlibBaseStream.UncompressBuffer(buffer, compressor);
             }
             _position = 0;
         }
@@ -268,7 +268,7 @@ namespace taurus.client
             // The whole buffer is replaced by its zlib-compressed form, then position resets to 0.
             using (MemoryStream ms = new MemoryStream())
             {
-                Stream compressor = new ZlibBaseStream(ms, BestHTTP.Decompression.Zlib.CompressionMode.Compress, BestHTTP.Decompression.Zlib.CompressionLevel.BestCompression, ZlibStreamFlavor.ZLIB, true);
+                Stream compressor = new ZlibBaseStream(ms, CompressionMode.Compress, CompressionLevel.BestCompression, ZlibStreamFlavor.ZLIB, true);
                 ZlibBaseStream.CompressBuffer(buffer, compressor);
                 buffer = ms.ToArray();
             }
